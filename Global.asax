@@ -1,0 +1,1 @@
+<%@ Application Inherits="CybeLio.WebApi.Acessibilidade.Global" Language="C#" %>
