@@ -2,7 +2,9 @@ using System;
 using System.Net;
 using System.Net.Http;
 using CybeLio.WebApi.Acessibilidade;
+using ContabilidadeDAL;
 using ContabilidadeDAL.Acessibilidade;
+using Dapper;
 using Xunit;
 
 public class SessaoTestes
@@ -25,8 +27,11 @@ public class SessaoTestes
     [Fact]
     public void EntrarConsultarESair()
     {
+        Func<long> entradas = () => { using (var db = BaseDados.Abrir()) return db.ExecuteScalar<long>("SELECT count(*) FROM registo_entrada"); };
+        long antes = entradas();
         var dados = Api.Valor(Api.Ler(Api.Pedido(HttpMethod.Post, "sessao/entrar", new { utilizador = "tesoureiro", senha = "senha" })));
         string token = (string)dados["token"];
+        Assert.Equal(antes + 1, entradas());
         var sessao = Api.Valor(Api.Ler(Api.Pedido(HttpMethod.Get, "sessao", null, token)));
         Assert.Equal("tesoureiro", (string)sessao["nome"]);
         Assert.Equal(2026, (int)sessao["ano"]);
