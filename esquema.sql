@@ -6,7 +6,6 @@ CREATE TABLE utilizador_perfil (id_utilizador int NOT NULL REFERENCES utilizador
 CREATE TABLE registo_entrada (id serial PRIMARY KEY, id_utilizador int NOT NULL, nome text NOT NULL, ip text, data timestamp NOT NULL);
 CREATE TABLE "ApiUserSession" ("Id" serial PRIMARY KEY, "UserId" int NOT NULL, "UserName" text NOT NULL, "IP" text, "Scope" text NOT NULL,
   "Start" timestamp NOT NULL, "Token" text NOT NULL, "RefreshToken" text, "ExpiresAt" timestamp NOT NULL, "SessionId" text, "Roles" text);
-CREATE INDEX api_user_session_token ON "ApiUserSession" ("Token", "Scope");
 
 CREATE TABLE entidade (id serial PRIMARY KEY, nif text NOT NULL UNIQUE, nome text NOT NULL, fornecedor boolean NOT NULL DEFAULT true);
 CREATE TABLE produto (id serial PRIMARY KEY, id_fornecedor int NOT NULL REFERENCES entidade, descricao text NOT NULL, preco numeric(14,2) NOT NULL);

@@ -40,11 +40,6 @@ namespace ContabilidadeDAL.Acessibilidade
         public Func<bool> VerificarTemAse { get; set; }
         public string LogIP { get; set; }
 
-        public bool TemAse()
-        {
-            return VerificarTemAse != null && VerificarTemAse();
-        }
-
         public static string NomeParaLogs(string ip, string utilizador, int idUtilizador, bool inovar)
         {
             return (ip ?? "") + " " + utilizador + " (" + idUtilizador + (inovar ? ", Inovar" : "") + ")";

@@ -10,21 +10,14 @@ using Newtonsoft.Json.Linq;
 
 namespace ContabilidadeDAL.AssistenteIA.Middleware
 {
-    /// <summary>appSettings "AIMiddleware:Url", "AIMiddleware:ChaveEscola" e "AIMiddleware:ModelId".</summary>
+    /// <summary>appSettings "AIMiddleware:ChaveEscola".</summary>
     public class ConfiguracaoMiddleware
     {
-        public string Url { get; set; }
         public string ChaveEscola { get; set; }
-        public string ModelId { get; set; }
 
         public static ConfiguracaoMiddleware Ler(Func<string, string> configuracao)
         {
-            return new ConfiguracaoMiddleware
-            {
-                Url = configuracao("AIMiddleware:Url"),
-                ChaveEscola = configuracao("AIMiddleware:ChaveEscola"),
-                ModelId = configuracao("AIMiddleware:ModelId")
-            };
+            return new ConfiguracaoMiddleware { ChaveEscola = configuracao("AIMiddleware:ChaveEscola") };
         }
     }
 
