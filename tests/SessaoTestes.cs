@@ -28,6 +28,7 @@ public class SessaoTestes
     public void EntrarConsultarESair()
     {
         Func<long> entradas = () => { using (var db = BaseDados.Abrir()) return db.ExecuteScalar<long>("SELECT count(*) FROM registo_entrada"); };
+        Assert.NotNull(Api.Token); // a Api já entrou uma vez ao iniciar-se
         long antes = entradas();
         var dados = Api.Valor(Api.Ler(Api.Pedido(HttpMethod.Post, "sessao/entrar", new { utilizador = "tesoureiro", senha = "senha" })));
         string token = (string)dados["token"];
