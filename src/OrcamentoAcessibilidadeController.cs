@@ -2,9 +2,9 @@
  * Exposes budget endpoints under acessibilidade/orcamento. They cover listing folios and budget
  * lines, plus validate and save pairs for creating a folio and for initial and reinforcement
  * values. Lookups and validations return service results directly. Saves refuse a null body and go
- * through the base idempotency wrapper with this controller's own static register. Initial and
- * reinforcement values share one service and one save path, told apart only by the
- * TipoValorOrcamento passed in.
+ * through the base idempotency wrapper with this controller's own static registers, one per kind of
+ * save. Initial and reinforcement values share one service and one save path, told apart by the
+ * TipoValorOrcamento passed in, which also picks the register.
  */
 using System.Web.Http;
 using ContabilidadeDAL.Acessibilidade;
@@ -76,22 +76,23 @@ namespace CybeLio.WebApi.Acessibilidade
         }
 
         /// <summary>
-        /// The tipo is captured in the lambda but is not part of the register key, which holds only
-        /// user and client key. The same client key sent for an initial value and then for a
-        /// reinforcement therefore counts as one request.
+        /// Initial values and reinforcements each have their own register, so the same client key
+        /// sent for an initial value and then for a reinforcement counts as two requests.
         /// </summary>
         private IHttpActionResult GravarValor(TipoValorOrcamento tipo, PedidoValorOrcamento pedido)
         {
             if (pedido == null) return Ok(ResultadoOperacao<ValorOrcamentoGravado>.Falha("Pedido vazio."));
-            return ComIdempotencia(Gravacoes, pedido.ChaveIdempotencia,
+            return ComIdempotencia(tipo == TipoValorOrcamento.Inicial ? GravacoesInicial : GravacoesReforco, pedido.ChaveIdempotencia,
                 ctx => new ValorOrcamentoAcessService().Gravar(ctx, tipo, pedido));
         }
 
         /// <summary>
-        /// This register is separate from the commitments controller's register, so keys are
-        /// compared only among budget saves. It is built with a 30-minute span and a null clock
-        /// delegate.
+        /// These registers are separate from the commitments controller's register and from each
+        /// other, so keys are compared only among saves of one kind. Each is built with a 30-minute
+        /// span and a null clock delegate.
         /// </summary>
         private static readonly ContabilidadeDAL.Acessibilidade.RegistoIdempotencia Gravacoes = new ContabilidadeDAL.Acessibilidade.RegistoIdempotencia(System.TimeSpan.FromMinutes(30), (System.Func<System.DateTime>)null);
+        private static readonly RegistoIdempotencia GravacoesInicial = new RegistoIdempotencia(System.TimeSpan.FromMinutes(30));
+        private static readonly RegistoIdempotencia GravacoesReforco = new RegistoIdempotencia(System.TimeSpan.FromMinutes(30));
     }
 }
