@@ -19,7 +19,7 @@ using ContabilidadeDAL.Acessibilidade;
 namespace CybeLio.WebApi.Acessibilidade
 {
     /// <summary>
-    /// 519 — O utilizador entra uma vez, na página da Voz, e usa o resto sem voltar a pôr nada.
+    /// O utilizador entra uma vez, na página da Voz, e usa o resto sem voltar a pôr nada.
     ///
     /// Ele manda o cartão num cabeçalho que o leitor de ecrã lê; o ano de trabalho vem noutro,
     /// porque o ano pode mudar no meio do dia. Aqui, em cima de cada tarefa, confirma-se

@@ -1,7 +1,7 @@
 namespace CybeLio.WebApi.Acessibilidade
 {
     /// <summary>
-    /// 529 — Os traços da sessão da Voz.
+    /// Os traços da sessão da Voz.
     /// </summary>
     public class DadosSessaoVoz
     {

@@ -17,7 +17,7 @@ using ServiceStack.OrmLite;
 namespace CybeLio.WebApi.Acessibilidade
 {
     /// <summary>
-    /// 524 — As sessões da Voz ficam na mesma tabela das outras, com <c>Scope</c> "ContabilidadeVoz".
+    /// As sessões da Voz ficam na mesma tabela das outras, com <c>Scope</c> "ContabilidadeVoz".
     /// </summary>
     public class SessoesVoz
     {
@@ -27,7 +27,7 @@ namespace CybeLio.WebApi.Acessibilidade
         public const string Scope = "ContabilidadeVoz";
 
         /// <summary>
-        /// 528 — O Inovar entra como ele próprio.
+        /// O Inovar entra como ele próprio.
         /// O utilizador Inovar não vale perfil de ninguém da escola. Por isso o perfil técnico
         /// é marcado aqui à parte, entre os perfis guardados, e nunca aparece nos perfis visíveis.
         /// </summary>
