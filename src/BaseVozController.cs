@@ -15,12 +15,12 @@ namespace CybeLio.WebApi.Acessibilidade
     {
         protected ContextoOperacao Contexto
         {
-            get { return (ContextoOperacao)Request.Properties["Acessibilidade.Contexto"]; }
+            get { return (ContextoOperacao)Request.Properties[AutenticacaoVozAttribute.ChaveContexto]; }
         }
 
         protected string Token
         {
-            get { return (string)Request.Properties["Acessibilidade.Token"]; }
+            get { return (string)Request.Properties[AutenticacaoVozAttribute.ChaveToken]; }
         }
 
         protected IHttpActionResult ComIdempotencia<T>(RegistoIdempotencia registo, string chaveCliente, Func<ContextoOperacao, ResultadoOperacao<T>> gravar)

@@ -62,7 +62,7 @@ namespace CybeLio.WebApi.Acessibilidade
         [Route("versao")]
         public IHttpActionResult GetVersao()
         {
-            return Ok(new { versao = 7 });
+            return Ok(new { versao = ConfigAcessibilidade.VersaoContrato });
         }
     }
 }
