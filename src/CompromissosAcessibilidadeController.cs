@@ -114,9 +114,8 @@ namespace CybeLio.WebApi.Acessibilidade
 
         /// <summary>
         /// One register for the whole controller class, kept for the life of the process and built
-        /// with a 30-minute span. The cast gives the null argument a type, so the compiler can bind
-        /// it to a constructor taking a clock delegate.
+        /// with a 30-minute span and a null clock delegate.
         /// </summary>
-        private static readonly ContabilidadeDAL.Acessibilidade.RegistoIdempotencia Gravacoes = new ContabilidadeDAL.Acessibilidade.RegistoIdempotencia(TimeSpan.FromMinutes(30), (Func<DateTime>)null);
+        private static readonly RegistoIdempotencia Gravacoes = new RegistoIdempotencia(TimeSpan.FromMinutes(30), null);
     }
 }

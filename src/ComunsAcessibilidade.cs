@@ -42,7 +42,7 @@ namespace CybeLio.WebApi.Acessibilidade
         {
             // Only the text true, in any letter case, turns the interface on. A missing key yields
             // null and so leaves it off.
-            return string.Equals(System.Configuration.ConfigurationManager.AppSettings["Acessibilidade:Ativo"],
+            return string.Equals(ConfigurationManager.AppSettings["Acessibilidade:Ativo"],
                 "true", StringComparison.OrdinalIgnoreCase);
         }
 

@@ -67,7 +67,7 @@ namespace CybeLio.WebApi.Acessibilidade
                     return ResultadoOperacao<DadosSessaoVoz>.Falha("Utilizador ou senha inválidos.");
                 }
                 nomeFinal = utilizador;
-                perfis = System.Web.Security.Roles.GetRolesForUser(utilizador).ToList();
+                perfis = Roles.GetRolesForUser(utilizador).ToList();
                 // A correct password with no roles fails without recording a failed attempt.
                 if (perfis.Count == 0)
                     return ResultadoOperacao<DadosSessaoVoz>.Falha("Não tem perfis de utilizador nesta aplicação.");

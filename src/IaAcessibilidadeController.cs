@@ -39,7 +39,7 @@ namespace CybeLio.WebApi.Acessibilidade
 
         [HttpPost]
         [Route("chat/completions")]
-        public async System.Threading.Tasks.Task<HttpResponseMessage> Chat()
+        public async Task<HttpResponseMessage> Chat()
         {
             // Settings come from appSettings. A missing key yields null through this delegate,
             // which both the middleware reader and the routing helper receive.

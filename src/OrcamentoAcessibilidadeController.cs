@@ -91,7 +91,7 @@ namespace CybeLio.WebApi.Acessibilidade
         /// other, so keys are compared only among saves of one kind. Each is built with a 30-minute
         /// span and a null clock delegate.
         /// </summary>
-        private static readonly ContabilidadeDAL.Acessibilidade.RegistoIdempotencia Gravacoes = new ContabilidadeDAL.Acessibilidade.RegistoIdempotencia(System.TimeSpan.FromMinutes(30), (System.Func<System.DateTime>)null);
+        private static readonly RegistoIdempotencia Gravacoes = new RegistoIdempotencia(System.TimeSpan.FromMinutes(30), null);
         private static readonly RegistoIdempotencia GravacoesInicial = new RegistoIdempotencia(System.TimeSpan.FromMinutes(30));
         private static readonly RegistoIdempotencia GravacoesReforco = new RegistoIdempotencia(System.TimeSpan.FromMinutes(30));
     }

@@ -30,7 +30,7 @@ namespace CybeLio.WebApi.Acessibilidade
             // lowercasing gives /app/acessibilidade/sessao/entrar. Lowercasing before the search
             // makes the match case-insensitive, and the cut keeps everything up to and including
             // /app/. If the marker isn't found, the whole lowercased path is returned.
-            string url = Request.RequestUri.GetLeftPart(System.UriPartial.Path).ToLowerInvariant();
+            string url = Request.RequestUri.GetLeftPart(UriPartial.Path).ToLowerInvariant();
             int posicao = url.IndexOf("/acessibilidade/", StringComparison.Ordinal);
             return posicao >= 0 ? url.Substring(0, posicao + 1) : url;
         }

@@ -66,7 +66,7 @@ namespace CybeLio.WebApi.Acessibilidade
                 Roles = lista
             };
 
-            using (var db = LorroTix.IdentDataConnection.DBFactory.OpenDbConnection())
+            using (var db = IdentDataConnection.DBFactory.OpenDbConnection())
                 db.Save(registo, utilizador);
 
             // The SessaoVoz carries the raw cartao, not the stored summary.
@@ -78,7 +78,7 @@ namespace CybeLio.WebApi.Acessibilidade
             // A blank token returns null without opening a connection.
             if (string.IsNullOrWhiteSpace(token)) return null;
 
-            using (var db = LorroTix.IdentDataConnection.DBFactory.OpenDbConnection())
+            using (var db = IdentDataConnection.DBFactory.OpenDbConnection())
             {
                 var registo = Procurar(db, token);
                 if (registo == null) return null;
@@ -106,7 +106,7 @@ namespace CybeLio.WebApi.Acessibilidade
         {
             if (string.IsNullOrWhiteSpace(token)) return;
 
-            using (var db = LorroTix.IdentDataConnection.DBFactory.OpenDbConnection())
+            using (var db = IdentDataConnection.DBFactory.OpenDbConnection())
             {
                 var registo = Procurar(db, token);
                 // An unknown token is silently ignored.
